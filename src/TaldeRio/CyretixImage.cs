@@ -1,0 +1,9 @@
+namespace SolriZo
+{
+    public class CyretixImage: DALSA.SaperaProcessing.CPro.CProImage
+    {
+        public CyretixImage()
+        {
+        }
+    }
+}

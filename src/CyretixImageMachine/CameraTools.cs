@@ -1270,7 +1270,7 @@ public class CameraTools
         if (aMask == null)
             return false;
 
-        if (aMask.Length != iHeight)
+        if (aMask.Length != iHeight * iScale)
             return false;
 
         byte* ptrSrc = (byte*)imgTest.GetData().ToPointer();
@@ -1975,7 +1975,7 @@ public class CameraTools
     {
         T temp = obj1;
         obj1 = obj2;
-        obj1 = temp;
+        obj2 = temp;
     }
 
     public static CProBlob DetectDefectEx(int iType, //1:Bright 2:Dark
@@ -2412,7 +2412,7 @@ public class CameraTools
         }
         else if (iType == 2)
         {
-            iLightDilateSize = MarcoLightDilateFactor;
+            iLightDilateSize = MarcoDarkDilateFactor;
             iLightMinArea = MarcoDarkMinArea;
             iLightMaxArea = MarcoDarkMaxArea;
         }
@@ -2496,7 +2496,7 @@ public class CameraTools
         }
         else if (iType == 2)
         {
-            iLightDilateSize = MarcoLightDilateFactor;
+            iLightDilateSize = MarcoDarkDilateFactor;
             iLightMinArea = MarcoDarkMinArea;
             iLightMaxArea = MarcoDarkMaxArea;
         }

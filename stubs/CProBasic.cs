@@ -43,42 +43,42 @@ namespace DALSA.SaperaProcessing.CPro
             return (fValue > fLevel) != bInvert ? (byte)255 : (byte)0;
         }
 
-        // against the mean of the iWidth x iHeight window centred on each pixel, clipped at the borders, plus iOffset
-        public void LocalAdaptThresh(CProImage imgSrc, CProImage imgDst, int iWidth, int iHeight,
+        // against the mean of the iWindowWidth x iWindowHeight window centred on each pixel, clipped at the borders, plus iOffset
+        public void LocalAdaptThresh(CProImage imgSrc, CProImage imgDst, int iWindowWidth, int iWindowHeight,
                                      ThreshOffsetMethod eMethod, int iOffset, int iParam1, int iParam2,
                                      bool bInvert = false,
                                      ThreshLevelType eLevel = ThreshLevelType.ThreshLevelLessThanOrEqual,
                                      ThreshResultType eResult = ThreshResultType.ThreshFalseIsBackground)
         {
-            int w = imgSrc.Width, h = imgSrc.Height, iStride = w + 1;
-            double[] aIntegral = new double[iStride * (h + 1)];
-            for (int j = 0; j < h; j++)
+            int iWidth = imgSrc.Width, iHeight = imgSrc.Height, iStride = iWidth + 1;
+            double[] aIntegral = new double[iStride * (iHeight + 1)];
+            for (int j = 0; j < iHeight; j++)
             {
                 double fRow = 0;
-                for (int i = 0; i < w; i++)
+                for (int i = 0; i < iWidth; i++)
                 {
-                    fRow += imgSrc.GetValue(j * w + i);
+                    fRow += imgSrc.GetValue(j * iWidth + i);
                     aIntegral[(j + 1) * iStride + i + 1] = aIntegral[j * iStride + i + 1] + fRow;
                 }
             }
 
-            byte[] aDst = new byte[w * h];
-            for (int j = 0; j < h; j++)
+            byte[] aDst = new byte[iWidth * iHeight];
+            for (int j = 0; j < iHeight; j++)
             {
-                int y1 = Math.Max(j - iHeight / 2, 0);
-                int y2 = Math.Min(j - iHeight / 2 + iHeight, h);
-                for (int i = 0; i < w; i++)
+                int y1 = Math.Max(j - iWindowHeight / 2, 0);
+                int y2 = Math.Min(j - iWindowHeight / 2 + iWindowHeight, iHeight);
+                for (int i = 0; i < iWidth; i++)
                 {
-                    int x1 = Math.Max(i - iWidth / 2, 0);
-                    int x2 = Math.Min(i - iWidth / 2 + iWidth, w);
+                    int x1 = Math.Max(i - iWindowWidth / 2, 0);
+                    int x2 = Math.Min(i - iWindowWidth / 2 + iWindowWidth, iWidth);
                     double fSum = aIntegral[y2 * iStride + x2] - aIntegral[y1 * iStride + x2]
                                   - aIntegral[y2 * iStride + x1] + aIntegral[y1 * iStride + x1];
                     double fMean = fSum / ((x2 - x1) * (y2 - y1));
-                    aDst[j * w + i] = Binary(imgSrc.GetValue(j * w + i), fMean + iOffset, bInvert);
+                    aDst[j * iWidth + i] = Binary(imgSrc.GetValue(j * iWidth + i), fMean + iOffset, bInvert);
                 }
             }
 
-            imgDst.Take(w, h, CProData.FormatEnum.FormatGray, aDst);
+            imgDst.Take(iWidth, iHeight, CProData.FormatEnum.FormatGray, aDst);
         }
 
         // against a fixed level, on gray or float images
@@ -111,38 +111,38 @@ namespace DALSA.SaperaProcessing.CPro
         }
 
         // maximum (bMax) or minimum of each pixel's iSize neighbours centred on it, along rows (bAlongX) or columns
-        static byte[] Extreme(byte[] aSrc, int w, int h, bool bAlongX, int iSize, bool bMax)
+        static byte[] Extreme(byte[] aSrc, int iWidth, int iHeight, bool bAlongX, int iSize, bool bMax)
         {
             byte[] aDst = new byte[aSrc.Length];
-            int iLength = bAlongX ? w : h, iStep = bAlongX ? 1 : w;
-            for (int j = 0; j < h; j++)
+            int iLength = bAlongX ? iWidth : iHeight, iStep = bAlongX ? 1 : iWidth;
+            for (int j = 0; j < iHeight; j++)
             {
-                for (int i = 0; i < w; i++)
+                for (int i = 0; i < iWidth; i++)
                 {
                     int iPos = bAlongX ? i : j;
-                    int iStart = j * w + i - iPos * iStep;
+                    int iStart = j * iWidth + i - iPos * iStep;
                     int k1 = Math.Max(iPos - iSize / 2, 0);
                     int k2 = Math.Min(iPos - iSize / 2 + iSize, iLength);
-                    byte v = aSrc[iStart + k1 * iStep];
+                    byte iValue = aSrc[iStart + k1 * iStep];
                     for (int k = k1 + 1; k < k2; k++)
                     {
-                        byte u = aSrc[iStart + k * iStep];
-                        if (bMax ? u > v : u < v)
-                            v = u;
+                        byte iOther = aSrc[iStart + k * iStep];
+                        if (bMax ? iOther > iValue : iOther < iValue)
+                            iValue = iOther;
                     }
 
-                    aDst[j * w + i] = v;
+                    aDst[j * iWidth + i] = iValue;
                 }
             }
 
             return aDst;
         }
 
-        static void Morphology(CProImage imgSrc, CProImage imgDst, int iWidth, int iHeight, bool bDilate)
+        static void Morphology(CProImage imgSrc, CProImage imgDst, int iWindowWidth, int iWindowHeight, bool bDilate)
         {
-            int w = imgSrc.Width, h = imgSrc.Height;
-            byte[] aRows = Extreme(imgSrc.Pixels, w, h, true, iWidth, bDilate);
-            imgDst.Take(w, h, CProData.FormatEnum.FormatGray, Extreme(aRows, w, h, false, iHeight, bDilate));
+            int iWidth = imgSrc.Width, iHeight = imgSrc.Height;
+            byte[] aRows = Extreme(imgSrc.Pixels, iWidth, iHeight, true, iWindowWidth, bDilate);
+            imgDst.Take(iWidth, iHeight, CProData.FormatEnum.FormatGray, Extreme(aRows, iWidth, iHeight, false, iWindowHeight, bDilate));
         }
 
         public void Dilate(CProImage imgSrc, CProImage imgDst, OutputType eOutput, int iWidth = 3, int iHeight = 3)
@@ -181,14 +181,14 @@ namespace DALSA.SaperaProcessing.CPro
         // vecHorizontal: the sum along each row; vecVertical: the sum along each column
         public void Projection(CProImage img, CProVector vecHorizontal, CProVector vecVertical, ProjectionOutput eOutput)
         {
-            int w = img.Width, h = img.Height;
-            vecHorizontal.Data = new double[h];
-            vecVertical.Data = new double[w];
-            for (int j = 0; j < h; j++)
+            int iWidth = img.Width, iHeight = img.Height;
+            vecHorizontal.Data = new double[iHeight];
+            vecVertical.Data = new double[iWidth];
+            for (int j = 0; j < iHeight; j++)
             {
-                for (int i = 0; i < w; i++)
+                for (int i = 0; i < iWidth; i++)
                 {
-                    float fValue = img.GetValue(j * w + i);
+                    float fValue = img.GetValue(j * iWidth + i);
                     vecHorizontal.Data[j] += fValue;
                     vecVertical.Data[i] += fValue;
                 }

@@ -46,16 +46,16 @@ namespace DALSA.SaperaProcessing.CPro
         {
             mSegments.Clear();
             mMatchPoints.Clear();
-            int w = imgBinary.Width, h = imgBinary.Height;
+            int iWidth = imgBinary.Width, iHeight = imgBinary.Height;
             List<int> lsPoint = new List<int>();
-            for (int i = 0; i < w * h; i++)
+            for (int i = 0; i < iWidth * iHeight; i++)
                 if (imgBinary.GetValue(i) != 0)
                     lsPoint.Add(i);
 
             // from StartAngle to EndAngle, through 180 where StartAngle is above EndAngle
             float fSpan = EndAngle - StartAngle + (StartAngle > EndAngle ? 180 : 0);
             int iAngles = (int)Math.Round(fSpan / AngleResolution) + 1;
-            int iMaxRho = (int)Math.Ceiling(Math.Sqrt((double)w * w + (double)h * h)) + 1;
+            int iMaxRho = (int)Math.Ceiling(Math.Sqrt((double)iWidth * iWidth + (double)iHeight * iHeight)) + 1;
             int iRhos = 2 * iMaxRho + 1;
             double[] aCos = new double[iAngles], aSin = new double[iAngles];
             for (int a = 0; a < iAngles; a++)
@@ -69,7 +69,7 @@ namespace DALSA.SaperaProcessing.CPro
             Action<int, int> vote = (p, iVote) =>
             {
                 for (int a = 0; a < iAngles; a++)
-                    aAccum[a * iRhos + (int)Math.Round(p % w * aCos[a] + p / w * aSin[a]) + iMaxRho] += iVote;
+                    aAccum[a * iRhos + (int)Math.Round(p % iWidth * aCos[a] + p / iWidth * aSin[a]) + iMaxRho] += iVote;
             };
             foreach (int p in lsPoint)
                 vote(p, 1);
@@ -86,8 +86,8 @@ namespace DALSA.SaperaProcessing.CPro
                 // the pixels within two pixels of the line, ordered along it
                 double fCos = aCos[iBest / iRhos], fSin = aSin[iBest / iRhos];
                 int iRho = iBest % iRhos - iMaxRho;
-                Func<int, double> along = p => p % w * fSin - p / w * fCos;
-                List<int> lsNear = lsPoint.Where(p => Math.Abs(p % w * fCos + p / w * fSin - iRho) <= 2)
+                Func<int, double> along = p => p % iWidth * fSin - p / iWidth * fCos;
+                List<int> lsNear = lsPoint.Where(p => Math.Abs(p % iWidth * fCos + p / iWidth * fSin - iRho) <= 2)
                                           .OrderBy(along).ToList();
                 foreach (int p in lsNear)
                     vote(p, -1);
@@ -101,7 +101,7 @@ namespace DALSA.SaperaProcessing.CPro
                         continue;
                     if (k - iFirst >= MinPtsPerLine)
                     {
-                        mSegments.Add(new[] { Point(lsNear[iFirst], w), Point(lsNear[k - 1], w) });
+                        mSegments.Add(new[] { Point(lsNear[iFirst], iWidth), Point(lsNear[k - 1], iWidth) });
                         mMatchPoints.Add(k - iFirst);
                     }
 
@@ -110,9 +110,9 @@ namespace DALSA.SaperaProcessing.CPro
             }
         }
 
-        static CProFPoint Point(int p, int w)
+        static CProFPoint Point(int p, int iWidth)
         {
-            return new CProFPoint { x = p % w, y = p / w };
+            return new CProFPoint { x = p % iWidth, y = p / iWidth };
         }
 
         public int GetResultNumSegments()

@@ -102,7 +102,7 @@ namespace DALSA.SaperaProcessing.CProOcr
         // normalized cross-correlation of the entry with img at (x, y), below 0 counted as 0
         static float Correlate(FontEntry entry, CProImage img, int x, int y)
         {
-            int n = entry.Width * entry.Height;
+            int iCount = entry.Width * entry.Height;
             double fSumA = 0, fSumB = 0, fSumAA = 0, fSumBB = 0, fSumAB = 0;
             for (int j = 0; j < entry.Height; j++)
             {
@@ -118,10 +118,10 @@ namespace DALSA.SaperaProcessing.CProOcr
                 }
             }
 
-            double fVar = (fSumAA - fSumA * fSumA / n) * (fSumBB - fSumB * fSumB / n);
+            double fVar = (fSumAA - fSumA * fSumA / iCount) * (fSumBB - fSumB * fSumB / iCount);
             if (fVar <= 0)
                 return 0;
-            return (float)Math.Max((fSumAB - fSumA * fSumB / n) / Math.Sqrt(fVar), 0);
+            return (float)Math.Max((fSumAB - fSumA * fSumB / iCount) / Math.Sqrt(fVar), 0);
         }
 
         public int GetResultNumStrings()

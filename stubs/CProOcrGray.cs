@@ -66,6 +66,7 @@ namespace DALSA.SaperaProcessing.CProOcr
             CProImage imgRoi = new CProImage();
             imgRoi.Copy(img);
             mFont.Add(new FontEntry { Label = sLabel, Width = imgRoi.Width, Height = imgRoi.Height, Pixels = imgRoi.Pixels });
+            imgRoi.Dispose();  // the entry keeps the pixels, unpinned
         }
 
         public void Read(CProImage img)

@@ -40,7 +40,10 @@ namespace TaldeRio.Tests
         public void ImagesSaveAndLoadAsBmpFiles()
         {
             string sFile1 = TempPath(".bmp"), sFile2 = TempPath(".bmp");
+            // saved over a larger file, the file keeps no tail of it
+            CameraTools.FastSaveCProImage(Gray(64, 48, Pattern), sFile1);
             CameraTools.FastSaveCProImage(Gray(8, 4, Pattern), sFile1);
+            Assert.Equal(1110, new FileInfo(sFile1).Length);
             CyretixOcr.FastSaveCProImage(Gray(8, 4, Pattern), sFile2);
             byte[] aExpected = Pixels(Gray(8, 4, Pattern));
             Assert.Equal(aExpected, Pixels(CyretixOcr.FastLoadCProImage(sFile1)));
@@ -194,8 +197,10 @@ namespace TaldeRio.Tests
             Assert.Equal(new byte[] { 0, 9, 9, 0, 0 }, new[] { aPixels[10 * 20 + 4], aPixels[10 * 20 + 5], aPixels[10 * 20 + 15], aPixels[10 * 20 + 16], aPixels[2 * 20 + 10] });
 
             byte[] aImage = Pixels(CameraTools.MaskParam2ImageEx(8, 4, 8, 19, aMask));
-            Assert.Equal(new byte[] { 0, 0, 0, 255, 255, 255, 255, 0 }, aImage.Take(8));
+            Assert.Equal(new byte[] { 0, 0, 0, 255, 255, 255, 255, 255 }, aImage.Take(8));
             Assert.Equal(new byte[] { 0, 255 }, new[] { aImage[2 * 8 + 5], aImage[2 * 8 + 6] });
+            // row 10 keeps its one column, X1 = X2 = 20
+            Assert.Equal(new byte[] { 0, 255, 0 }, Pixels(CameraTools.MaskParam2ImageEx(8, 1, 16, 10, aMask)).Skip(3).Take(3));
 
             MaskItem[] aZoom = CameraTools.ZoomMaskParam(aMask, 2);
             Assert.Equal(80, aZoom.Length);

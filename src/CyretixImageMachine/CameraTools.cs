@@ -898,7 +898,7 @@ public class CameraTools
         }
 
         ms.Dispose();
-        FileStream fs = new FileStream(sFileName, FileMode.OpenOrCreate);
+        FileStream fs = new FileStream(sFileName, FileMode.Create);
         fs.Write(aData, 0, aData.Length);
         fs.Flush();
         fs.Dispose();
@@ -1068,9 +1068,9 @@ public class CameraTools
 
             if (iMaskX2 >= iMaskX1)
             {
-                for (i = iX1; i < iX2; i++)
+                for (i = iX1; i <= iX2; i++)
                     *ptrTemp++ = (byte)255;
-                for (i = iX2; i < iWidth; i++)
+                for (i = System.Math.Max(iX1, iX2 + 1); i < iWidth; i++)
                     *ptrTemp++ = 0;
             }
         }

@@ -371,8 +371,8 @@ namespace TaldeRio
             
             rect.X += iLeft;
             rect.Y += iTop;
-            rect.Width = iRight - iLeft;
-            rect.Height = iBottom - iTop;
+            rect.Width = iRight - iLeft + 1;
+            rect.Height = iBottom - iTop + 1;
 
             imgOri.Dispose();
             imgOriCopy.Dispose();

@@ -66,10 +66,12 @@ namespace DALSA.SaperaProcessing.CPro
             }
 
             int[] aAccum = new int[iAngles * iRhos];
+            // the rounded one-pixel rho bin of a pixel at an angle
+            Func<int, int, int> rho = (p, a) => (int)Math.Round(p % iWidth * aCos[a] + p / iWidth * aSin[a]);
             Action<int, int> vote = (p, iVote) =>
             {
                 for (int a = 0; a < iAngles; a++)
-                    aAccum[a * iRhos + (int)Math.Round(p % iWidth * aCos[a] + p / iWidth * aSin[a]) + iMaxRho] += iVote;
+                    aAccum[a * iRhos + rho(p, a) + iMaxRho] += iVote;
             };
             foreach (int p in lsPoint)
                 vote(p, 1);
@@ -83,11 +85,11 @@ namespace DALSA.SaperaProcessing.CPro
                 if (aAccum[iBest] < MinPtsPerLine || aAccum[iBest] == 0)
                     break;
 
-                // the pixels within two pixels of the line, ordered along it
-                double fCos = aCos[iBest / iRhos], fSin = aSin[iBest / iRhos];
-                int iRho = iBest % iRhos - iMaxRho;
+                // the pixels within two rho bins of the line, ordered along it
+                int iAngle = iBest / iRhos, iRho = iBest % iRhos - iMaxRho;
+                double fCos = aCos[iAngle], fSin = aSin[iAngle];
                 Func<int, double> along = p => p % iWidth * fSin - p / iWidth * fCos;
-                List<int> lsNear = lsPoint.Where(p => Math.Abs(p % iWidth * fCos + p / iWidth * fSin - iRho) <= 2)
+                List<int> lsNear = lsPoint.Where(p => Math.Abs(rho(p, iAngle) - iRho) <= 2)
                                           .OrderBy(along).ToList();
                 foreach (int p in lsNear)
                     vote(p, -1);

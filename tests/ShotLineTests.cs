@@ -20,30 +20,30 @@ namespace TaldeRio.Tests
         [Fact]
         public void GetShotLineFindsHorizontalAndVerticalLines()
         {
-            // bright lines at y 100 and x 200 from 20 to 299; the mask closes the rows from 250 on
-            CProImage img = Gray(320, 320, (x, y) => (y == 100 || x == 200) && x >= 20 && x < 300 && y >= 20 && y < 300 ? 200 : 50);
-            CProImage imgMask = Gray(320, 320, (x, y) => y < 250 ? 255 : 0);
+            // bright lines at y 100 and x 300 from 20 to 459; the mask closes the rows from 440 on
+            CProImage img = Gray(480, 480, (x, y) => (y == 100 || x == 300) && x >= 20 && x < 460 && y >= 20 && y < 460 ? 200 : 50);
+            CProImage imgMask = Gray(480, 480, (x, y) => y < 440 ? 255 : 0);
             CProImage imgTmp1 = null, imgTmp2 = null;
             List<ShotLine> lsLine = CameraTools.GetShotLine(img, imgMask, ref imgTmp1, ref imgTmp2);
             Assert.NotNull(imgTmp1);
             Assert.NotNull(imgTmp2);
             Assert.Equal(new[] { 1, 2 }, lsLine.Select(l => l.ShotlineType));
 
-            // the dilated lines are three pixels thick
+            // the dilated lines are three pixels thick, and each is one segment with all of its pixels
             ShotLine line = lsLine[0];
             Near(new PointF(19, 100), line.IntersectPoint1);
-            Near(new PointF(300, 100), line.IntersectPoint2);
+            Near(new PointF(460, 100), line.IntersectPoint2);
             Assert.Equal(0, line.RadialAngle, 0);
-            Assert.Equal(281, line.LineLength, 0);
+            Assert.Equal(441, line.LineLength, 0);
             Assert.InRange(line.RadialDistance, 98.5, 101.5);
-            Assert.InRange(line.MatchPointNum, 2 * 282, 3 * 282 + 9);
+            Assert.InRange(line.MatchPointNum, 3 * 442, 3 * 442 + 12);
 
             line = lsLine[1];
-            Near(new PointF(200, 19), line.IntersectPoint1);
-            Near(new PointF(200, 250), line.IntersectPoint2);
+            Near(new PointF(300, 19), line.IntersectPoint1);
+            Near(new PointF(300, 440), line.IntersectPoint2);
             Assert.Equal(90, line.RadialAngle, 0);
-            Assert.Equal(231, line.LineLength, 0);
-            Assert.InRange(line.MatchPointNum, 2 * 232, 3 * 232 + 9);
+            Assert.Equal(421, line.LineLength, 0);
+            Assert.InRange(line.MatchPointNum, 3 * 422 - 12, 3 * 422 + 9);
         }
 
         [Fact]

@@ -10,7 +10,7 @@ class Program
     {
         if (args.Length != 1)
         {
-            Console.WriteLine("usage: mono Example.exe IMAGE.bmp  (8-bit gray, width a multiple of 4, at least 100 x 100)");
+            Console.WriteLine("usage: mono Example.exe IMAGE.bmp  (8-bit gray, at least 100 x 100)");
             return 1;
         }
 

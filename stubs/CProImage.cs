@@ -77,15 +77,6 @@ namespace DALSA.SaperaProcessing.CPro
             Set(iWidth, iHeight, eFormat);
         }
 
-        public CProImage(int iWidth, int iHeight, CProData.FormatEnum eFormat, CProRect roi, IntPtr data, bool bCopy)
-        {
-            if (!bCopy)
-                throw new NotSupportedException("the stand-in always copies the data");
-            Set(iWidth, iHeight, eFormat);
-            Marshal.Copy(data, mPixels, 0, mPixels.Length);
-            Roi = roi;
-        }
-
         internal static int BytesPerPixel(CProData.FormatEnum eFormat)
         {
             return eFormat == CProData.FormatEnum.FormatFloat ? 4 : 1;

@@ -22,6 +22,12 @@ namespace TaldeRio.Tests
             Assert.Equal(aExpected, Pixels(CameraTools.Bitmap2CProImage(bmp)));
             Assert.Equal(aExpected, Pixels(CyretixOcr.Bitmap2CProImage(CyretixOcr.CProImage2Bitmap(Gray(8, 4, Pattern)))));
             Assert.Equal(aExpected, Pixels(CyretixOcr.GetCProImageFromBitmap(CyretixOcr.GetBitmapFromCProImage(Gray(8, 4, Pattern)))));
+            // a width that is not a multiple of 4 pads the Bitmap's rows
+            byte[] aOdd = Pixels(Gray(10, 3, Pattern));
+            Bitmap bmpOdd = CameraTools.CProImage2Bitmap(Gray(10, 3, Pattern));
+            Assert.Equal(Color.FromArgb(255, 143, 143, 143), bmpOdd.GetPixel(9, 2));
+            Assert.Equal(aOdd, Pixels(CameraTools.Bitmap2CProImage(bmpOdd)));
+            Assert.Equal(aOdd, Pixels(CyretixOcr.Bitmap2CProImage(CyretixOcr.CProImage2Bitmap(Gray(10, 3, Pattern)))));
 
             Bitmap bmp32 = CameraTools.Bitmap8ToBitmap32(bmp, 200);
             Assert.Equal(Color.FromArgb(200, 61, 61, 61), bmp32.GetPixel(3, 1));
@@ -61,6 +67,14 @@ namespace TaldeRio.Tests
             byte[] aExpected = Pixels(Gray(8, 4, Pattern));
             Marshal.Copy(aExpected, 0, ptrBuffer, aExpected.Length);
             Assert.Equal(aExpected, Pixels(CameraTools.SapBufferToBitmap(buf)));
+
+            buf = new SapBuffer(10, 3);
+            buf.GetAddress(buf.Index, out ptrBuffer);
+            aExpected = Pixels(Gray(10, 3, Pattern));
+            Marshal.Copy(aExpected, 0, ptrBuffer, aExpected.Length);
+            Bitmap bmpOdd = CameraTools.SapBufferToBitmap(buf);
+            Assert.Equal(Color.FromArgb(255, 143, 143, 143), bmpOdd.GetPixel(9, 2));
+            Assert.Equal(aExpected, Pixels(bmpOdd));
         }
 
         [Fact]

@@ -133,6 +133,10 @@ namespace TaldeRio.Tests
             Rectangle rect = new Rectangle(4, 4, 32, 32);
             CyretixOcr.AdjustCharBorder(Bitmap(40, 40, Spots(20, 200, new Rectangle(12, 10, 10, 14))), ref rect);
             Assert.Equal(new Rectangle(12, 10, 10, 14), rect);
+            // no character inside: the rectangle stays
+            rect = new Rectangle(4, 4, 32, 32);
+            CyretixOcr.AdjustCharBorder(Bitmap(40, 40, (x, y) => 20), ref rect);
+            Assert.Equal(new Rectangle(4, 4, 32, 32), rect);
 
             CProVector vecRows = new CProVector(), vecCols = new CProVector();
             new CProBasic().Projection(Gray(8, 4, (x, y) => x == 2 || x == 5 ? 20 : 0), vecRows, vecCols, CProBasic.ProjectionOutput.Sum);

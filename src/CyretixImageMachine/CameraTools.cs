@@ -58,7 +58,8 @@ public class CameraTools
         {
             byte* bufp = (byte*)(void*)ptrBuffer; //起始位置
             byte* dstp = (byte*)dtmap.Scan0.ToPointer();
-            WinApi.MemCopyPoint((IntPtr)dstp, (IntPtr)bufp, iHeight * iWidth);
+            for (int j = 0; j < iHeight; j++)
+                WinApi.MemCopyPoint((IntPtr)(dstp + j * iWidthByte), (IntPtr)(bufp + j * iStride), iWidth);
         }
 
         bmpGray.UnlockBits(dtmap);
@@ -87,8 +88,10 @@ public class CameraTools
         else
         {
             CProImage imgCopy = new CProImage();
+            CProRect roiOld = a_Img.Roi;
             a_Img.Roi = new CProRect(0, 0, (a_Img.Width / 4) * 4, a_Img.Height);
             imgCopy.Copy(a_Img);
+            a_Img.Roi = roiOld;
             CyretixPack.SetImage(a_hHnd, a_sName, imgCopy.Width, imgCopy.Height, 8, imgCopy.GetData(), 1);
             imgCopy.Dispose();
         }
@@ -107,9 +110,9 @@ public class CameraTools
                                           ImageLockMode.ReadOnly,
                                           PixelFormat.Format8bppIndexed);
 
-        CProImage imgResult = new CProImage(iWidth, iHeight, CProData.FormatEnum.FormatGray,
-                                            new CProRect(0, 0, iWidth, iHeight),
-                                            bmpData.Scan0, true);
+        CProImage imgResult = new CProImage(iWidth, iHeight, CProData.FormatEnum.FormatGray);
+        for (int j = 0; j < iHeight; j++)
+            memcpy(imgResult.GetData() + j * iWidth, bmpData.Scan0 + j * bmpData.Stride, iWidth);
         bmp.UnlockBits(bmpData);
         return imgResult;
     }
@@ -709,7 +712,7 @@ public class CameraTools
         int iWidth = bmp.Width;
         int iHeight = bmp.Height;
         BitmapData bmpData = bmp.LockBits(new Rectangle(0, 0, iWidth, iHeight),
-                                          ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
+                                          ImageLockMode.ReadOnly, PixelFormat.Format8bppIndexed);
         int iStride = bmpData.Stride;
 		byte* ptrData = (byte*)bmpData.Scan0.ToPointer();
 
@@ -754,7 +757,7 @@ public class CameraTools
         double[] aResult = new double[iHeight];
         Array.Clear(aResult, 0, iHeight);
         BitmapData data = bmp.LockBits(new Rectangle(0, 0, iWidth, iHeight),
-                                        ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
+                                        ImageLockMode.ReadOnly, PixelFormat.Format8bppIndexed);
         int iStride = data.Stride;
 		byte* ptrData = (byte*)data.Scan0.ToPointer();
 		int index, itemp;
@@ -875,7 +878,6 @@ public class CameraTools
 
         MemoryStream ms = new MemoryStream(aData);
         Bitmap bmpResult = (Bitmap)Image.FromStream(ms);
-        ms.Dispose();
         return bmpResult;
     }
 
@@ -925,7 +927,8 @@ public class CameraTools
                                         PixelFormat.Format8bppIndexed);
         nint ptrA = (nint)dtmap.Scan0.ToPointer();
         nint ptrB = img.GetData();
-        memcpy(ptrA, ptrB, iHeight * dtmap.Stride);
+        for (int j = 0; j < iHeight; j++)
+            memcpy(ptrA + j * dtmap.Stride, ptrB + j * iWidth, iWidth);
         bmp.UnlockBits(dtmap);
 
         return bmp;
@@ -934,7 +937,9 @@ public class CameraTools
     public static CProImage FastLoadCProImage(string sFileName)
     {
         Bitmap bmp = FastLoadBitmap(sFileName);
-        return Bitmap2CProImage(bmp);
+        CProImage imgResult = Bitmap2CProImage(bmp);
+        bmp.Dispose();
+        return imgResult;
     }
 
     public static void FastSaveCProImage(CProImage imgSrc, string sFileName)
@@ -1559,6 +1564,7 @@ public class CameraTools
         {
             CProBasic prochOpen = new CProBasic();
             prochOpen.Open(imgTest, imgTemp2, CProBasic.OutputType.OutputToNew);
+            imgTest.Dispose();
             CProImage imgTemp3 = new CProImage();
             prochOpen.Dilate(imgTemp2, imgTemp3, CProBasic.OutputType.OutputToNew);
             imgTemp2.Dispose();
@@ -1615,6 +1621,7 @@ public class CameraTools
                              iThreshold, 0, 0, bInvert,
                              CProBasic.ThreshLevelType.ThreshLevelLessThanOrEqual,
                              CProBasic.ThreshResultType.ThreshFalseIsBackground);
+        lat.Dispose();
         return DetectDefect(imgTemp1, aMask, bOpenOperation, iAreaMin, iAreaMax);
     }
 
@@ -1639,6 +1646,7 @@ public class CameraTools
                    CProBasic.ThreshLevelType
                        .ThreshLevelLessThanOrEqual,
                    CProBasic.ThreshResultType.ThreshFalseIsBackground);
+        lat.Dispose();
         return DetectDefect(imgTemp1, aMask, bOpenOperation, iAreaMin, iAreaMax);
     }
 
@@ -1655,6 +1663,7 @@ public class CameraTools
         lat.Thresh(imgSNR, imgTemp1, iSNR, 0, bInvert,
                    CProBasic.ThreshLevelType.ThreshLevelLessThanOrEqual,
                    CProBasic.ThreshResultType.ThreshFalseIsBackground);
+        lat.Dispose();
         return DetectDefect(imgTemp1, aMask, bOpenOperation, iAreaMin, iAreaMax);
     }
 

@@ -75,7 +75,11 @@ namespace TaldeRio
 			while (iLength > 0)
 			{
 				iRead = fs.Read(bytes, 0, iLength > iSize ? iSize : iLength);
-				if (iRead <= 0) return null;//fail to open
+				if (iRead <= 0)
+				{
+					fs.Dispose();
+					return null;//fail to open
+				}
 				ms.Write(bytes, 0, iRead);
 				iLength -= iRead;
 			}
@@ -96,10 +100,9 @@ namespace TaldeRio
                                               ImageLockMode.ReadOnly,
                                               PixelFormat.Format8bppIndexed);
 
-            CProImage imgResult = new CProImage(iWidth, iHeight,
-                                     CProData.FormatEnum.Format8Gray,
-                                     new CProRect(0, 0, iWidth, iHeight),
-                                     bmpData.Scan0, true);
+            CProImage imgResult = new CProImage(iWidth, iHeight, CProData.FormatEnum.Format8Gray);
+            for (int i = 0; i < iHeight; ++i)
+                CyretixOcr.memcpy(imgResult.GetData() + i * iWidth, bmpData.Scan0 + i * bmpData.Stride, iWidth);
             bmp.UnlockBits(bmpData);
             return imgResult;
         }
@@ -136,6 +139,7 @@ namespace TaldeRio
         {
             Bitmap bmp=FastLoadBitmap(sFileName);
             CProImage proimg =Bitmap2CProImage(bmp);
+            bmp.Dispose();
             return proimg;
         }
         public static void FastSaveCProImage(CProImage imgSrc, string sFileName)
@@ -256,6 +260,7 @@ namespace TaldeRio
                 imgTrain.Roi = new CProRect(rectRoi.X, rectRoi.Y, rectRoi.Width, rectRoi.Height);
                 mOcr.Train(sLabel, imgTrain);
             }
+            imgTrain.Dispose();
             return true;
         }
 
@@ -312,6 +317,7 @@ namespace TaldeRio
             string sResult = "";
             if (mOcr.GetResultNumStrings() > 0)
                 sResult = mOcr.GetResultString(0);
+            imgTest.Dispose();
             return sResult;
         }
 
@@ -369,10 +375,13 @@ namespace TaldeRio
             int iTop, iBottom;
             GetCProVectorBorder(vecHoriProj, 10, out iTop, out iBottom);
             
-            rect.X += iLeft;
-            rect.Y += iTop;
-            rect.Width = iRight - iLeft + 1;
-            rect.Height = iBottom - iTop + 1;
+            if (iLeft <= iRight && iTop <= iBottom)
+            {
+                rect.X += iLeft;
+                rect.Y += iTop;
+                rect.Width = iRight - iLeft + 1;
+                rect.Height = iBottom - iTop + 1;
+            }
 
             imgOri.Dispose();
             imgOriCopy.Dispose();

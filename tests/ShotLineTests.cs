@@ -89,7 +89,7 @@ namespace TaldeRio.Tests
                 CameraTools.ShotLineMinPtsPerLine = 40;
                 blobMacro = CameraTools.DetectDefectEx_Macro(1, img, img, Gray(600, 300, (x, y) => 255), ref lsMacro, ref imgTemp1, ref imgTemp2);
                 blobMacroNew = CameraTools.DetectDefectEx_MacroNew(1, img, img, Mask(300, 0, 599), ref lsMacroNew, ref imgTemp1, ref imgTemp2);
-                // dilated 71 wide, the dashes join and the closing keeps them
+                // dilated 71 x 81 and eroded 81 x 81, the dashes join and reach the area as one blob
                 CameraTools.MarcoDarkDilateFactor = 71;
                 blobDark = CameraTools.DetectDefectEx_MacroNew(2, img, img, Mask(300, 0, 599), ref lsDark, ref imgTemp1, ref imgTemp2);
             }
@@ -112,8 +112,8 @@ namespace TaldeRio.Tests
                 Assert.Equal(72, line.MatchPointNum);
             }
 
-            Assert.Equal(2, blobDark.GetNumBlobs());
-            Assert.Equal(new[] { 45, 210, 562, 230 }, new[] { blobDark.GetBBoxTopLeftX(1), blobDark.GetBBoxTopLeftY(1), blobDark.GetBBoxBottomRightX(1), blobDark.GetBBoxBottomRightY(1) });
+            Assert.Equal(1, blobDark.GetNumBlobs());
+            Assert.Equal(new[] { 45, 40, 552, 230 }, new[] { blobDark.GetBBoxTopLeftX(0), blobDark.GetBBoxTopLeftY(0), blobDark.GetBBoxBottomRightX(0), blobDark.GetBBoxBottomRightY(0) });
             Assert.Empty(lsDark);
         }
     }

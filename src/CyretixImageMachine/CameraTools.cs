@@ -2426,7 +2426,7 @@ public class CameraTools
             iLightMaxArea = MarcoDarkMaxArea;
         }
 
-        int iStrongErodeOrDilateSize = MarcoLightDilateFactor + 10;
+        int iStrongErodeOrDilateSize = (iType == 2 ? MarcoDarkDilateFactor : MarcoLightDilateFactor) + 10;
         proch.Dilate(imgResult_1, imgTemp1, CProBasic.OutputType.OutputToNew,
                      iLightDilateSize, iStrongErodeOrDilateSize);
         proch.Erode(imgTemp1, imgTemp2, CProBasic.OutputType.OutputToNew,
@@ -2510,7 +2510,7 @@ public class CameraTools
             iLightMaxArea = MarcoDarkMaxArea;
         }
 
-        int iStrongErodeOrDilateSize = MarcoLightDilateFactor + 10;
+        int iStrongErodeOrDilateSize = (iType == 2 ? MarcoDarkDilateFactor : MarcoLightDilateFactor) + 10;
         proch.Dilate(imgResult_1, imgTemp1, CProBasic.OutputType.OutputToNew,
                      iLightDilateSize, iStrongErodeOrDilateSize);
         proch.Erode(imgTemp1, imgTemp2, CProBasic.OutputType.OutputToNew,

@@ -48,7 +48,7 @@ namespace TaldeRio
 
             RectOri = new Rectangle();
             Rect = new Rectangle();      
-            Centroid = new Point();
+            Centroid = new PointF();
      
             Area = 0f;
             FormFactor = 0f;

@@ -56,7 +56,7 @@ public class CameraTools
         int iWidthByte = dtmap.Stride;
         unsafe
         {
-            byte* bufp = (byte*)(void*)ptrBuffer; //起始位置
+            byte* bufp = (byte*)ptrBuffer; //起始位置
             byte* dstp = (byte*)dtmap.Scan0.ToPointer();
             for (int j = 0; j < iHeight; j++)
                 WinApi.MemCopyPoint((IntPtr)(dstp + j * iWidthByte), (IntPtr)(bufp + j * iStride), iWidth);
@@ -155,9 +155,8 @@ public class CameraTools
                 Parallel.For(0, iHeight,
                              iRow =>
                              {
-                                 double fMean = (double)0;
-                                 byte* srcp =
-                                     (byte*)((ulong)ptrSrc + (ulong)iStride * (ulong)iRow);
+                                 double fMean = 0;
+                                 byte* srcp = ptrSrc + iStride * iRow;
                                  for (int j = 0; j < iWidth; j++)
                                  {
                                      fMean += *srcp;
@@ -173,8 +172,8 @@ public class CameraTools
             {
                 for (int i = 0; i < iHeight; i++)
                 {
-                    double fMean = (double)0;
-                    byte* srcp = (byte*)((ulong)ptrSrc + (ulong)iStride * (ulong)i);
+                    double fMean = 0;
+                    byte* srcp = ptrSrc + iStride * i;
                     for (int j = 0; j < iWidth; j++)
                     {
                         fMean += *srcp;
@@ -233,7 +232,7 @@ public class CameraTools
             for (int i = 0; i < iHeight; i++)
             {
                 if (aWhite[i] > 0.000001f)
-                    aKParam[i] = ((double)iWhiteQw) / aWhite[i];
+                    aKParam[i] = iWhiteQw / aWhite[i];
             }
         }
         else
@@ -244,8 +243,8 @@ public class CameraTools
             {
                 if (Math.Abs(aWhite[i] - aBlack[i]) > 0.000001f)
                 {
-                    aKParam[i] = ((double)(iWhiteQw - iBlackQw)) / (aWhite[i] - aBlack[i]);
-                    aTParam[i] = ((double)iBlackQw) - aKParam[i] * aBlack[i];
+                    aKParam[i] = (iWhiteQw - iBlackQw) / (aWhite[i] - aBlack[i]);
+                    aTParam[i] = iBlackQw - aKParam[i] * aBlack[i];
                 }
             }
         }
@@ -287,8 +286,8 @@ public class CameraTools
                 {
                     Parallel.For(0, iHeight, iRow =>
                     {
-                        byte* srcp = (byte*)((ulong)ptrSrc + (ulong)iStride * (ulong)iRow);
-                        byte* newp = (byte*)((ulong)ptrNew + (ulong)iStride * (ulong)iRow);
+                        byte* srcp = ptrSrc + iStride * iRow;
+                        byte* newp = ptrNew + iStride * iRow;
                         for (int i = 0; i < iWidth; i++)
                         {
                             {
@@ -309,8 +308,8 @@ public class CameraTools
                 {
                     for (int j = 0; j < iHeight; j++)
                     {
-                        byte* srcp = (byte*)((ulong)ptrSrc + (ulong)iStride * (ulong)j);
-                        byte* newp = (byte*)((ulong)ptrNew + (ulong)iStride * (ulong)j);
+                        byte* srcp = ptrSrc + iStride * j;
+                        byte* newp = ptrNew + iStride * j;
                         for (int i = 0; i < iWidth; i++)
                         {
                             {
@@ -334,8 +333,8 @@ public class CameraTools
                 {
                     Parallel.For(0, iHeight, iRow =>
                     {
-                        byte* srcp = (byte*)((ulong)ptrSrc + (ulong)iStride * (ulong)iRow);
-                        byte* newp = (byte*)((ulong)ptrNew + (ulong)iStride * (ulong)iRow);
+                        byte* srcp = ptrSrc + iStride * iRow;
+                        byte* newp = ptrNew + iStride * iRow;
                         for (int i = 0; i < iWidth; i++)
                         {
                             int iTemp = (int)((*srcp) * aKParam[iRow] + aTParam[iRow]);
@@ -354,8 +353,8 @@ public class CameraTools
                 {
                     for (int j = 0; j < iHeight; j++)
                     {
-                        byte* srcp = (byte*)((ulong)ptrSrc + (ulong)iStride * (ulong)j);
-                        byte* newp = (byte*)((ulong)ptrNew + (ulong)iStride * (ulong)j);
+                        byte* srcp = ptrSrc + iStride * j;
+                        byte* newp = ptrNew + iStride * j;
                         for (int i = 0; i < iWidth; i++)
                         {
                             int iTemp = (int)((*srcp) * aKParam[j] + aTParam[j]);
@@ -406,7 +405,7 @@ public class CameraTools
                 {
                     Parallel.For(0, iHeight, iRow =>
                     {
-                        byte* srcp = (byte*)((ulong)ptrSrc + (ulong)iStride * (ulong)iRow);
+                        byte* srcp = ptrSrc + iStride * iRow;
                         for (int i = 0; i < iWidth; i++)
                         {
                             {
@@ -426,7 +425,7 @@ public class CameraTools
                 {
                     for (int j = 0; j < iHeight; j++)
                     {
-                        byte* srcp = (byte*)((ulong)ptrSrc + (ulong)iStride * (ulong)j);
+                        byte* srcp = ptrSrc + iStride * j;
                         for (int i = 0; i < iWidth; i++)
                         {
                             {
@@ -449,7 +448,7 @@ public class CameraTools
                 {
                     Parallel.For(0, iHeight, iRow =>
                     {
-                        byte* srcp = (byte*)((ulong)ptrSrc + (ulong)iStride * (ulong)iRow);
+                        byte* srcp = ptrSrc + iStride * iRow;
                         for (int i = 0; i < iWidth; i++)
                         {
                             int iTemp = (int)((*srcp - aDarkParam[iRow]) * aKParam[iRow] + aTParam[iRow]);
@@ -467,7 +466,7 @@ public class CameraTools
                 {
                     for (int j = 0; j < iHeight; j++)
                     {
-                        byte* srcp = (byte*)((ulong)ptrSrc + (ulong)iStride * (ulong)j);
+                        byte* srcp = ptrSrc + iStride * j;
                         for (int i = 0; i < iWidth; i++)
                         {
                             int iTemp = (int)((*srcp - aDarkParam[j]) * aKParam[j] + aTParam[j]);
@@ -571,7 +570,7 @@ public class CameraTools
         return true;
     }
 
-    public static unsafe Bitmap Bitmap8ToBitmap32(Bitmap bmp8, byte alpha = (byte)255)
+    public static unsafe Bitmap Bitmap8ToBitmap32(Bitmap bmp8, byte alpha = 255)
     {
         Bitmap bmpTemp = null;
         if (bmp8 == null)
@@ -620,7 +619,7 @@ public class CameraTools
         return bmpTemp;
     }
 
-    public static unsafe Bitmap CProImage8ToBitmap32(CProImage img8, byte alpha = (byte)255)
+    public static unsafe Bitmap CProImage8ToBitmap32(CProImage img8, byte alpha = 255)
     {
         Bitmap bmpTemp = null;
         if (img8 == null)
@@ -736,7 +735,7 @@ public class CameraTools
             cPalette.Entries[i] = Color.FromArgb(255, i, i, i);
         bmp.Palette = cPalette;
 
-        BitmapData data = bmp.LockBits(new System.Drawing.Rectangle(0, 0, iWidth, iHeight), ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
+        BitmapData data = bmp.LockBits(new Rectangle(0, 0, iWidth, iHeight), ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
         int iStride = data.Stride;
 		byte* ptrData = (byte*)data.Scan0.ToPointer();
 		int index, itemp;
@@ -908,7 +907,7 @@ public class CameraTools
 
     #endregion
 
-    public static unsafe Bitmap CProImage2Bitmap(CProImage img)
+    public static Bitmap CProImage2Bitmap(CProImage img)
     {
         if (img.Format != CProData.FormatEnum.FormatGray)
             return null;
@@ -925,7 +924,7 @@ public class CameraTools
         BitmapData dtmap = bmp.LockBits(new Rectangle(0, 0, iWidth, iHeight),
                                         ImageLockMode.WriteOnly,
                                         PixelFormat.Format8bppIndexed);
-        nint ptrA = (nint)dtmap.Scan0.ToPointer();
+        nint ptrA = dtmap.Scan0;
         nint ptrB = img.GetData();
         for (int j = 0; j < iHeight; j++)
             memcpy(ptrA + j * dtmap.Stride, ptrB + j * iWidth, iWidth);
@@ -995,7 +994,7 @@ public class CameraTools
     }
 
     public static unsafe bool MakeMaskImage(CProImage imgTest, MaskItem[] aMask
-                                            , byte iDefault = (byte)0)
+                                            , byte iDefault = 0)
     {
         if (imgTest == null)
             return false;
@@ -1020,7 +1019,7 @@ public class CameraTools
             int iX1 = aMask[j].X1;
             int iX2 = aMask[j].X2;
             int i = 0;
-            byte* ptrNew = (byte*)0;
+            byte* ptrNew;
             if (iX1 <= iX2 && iX1 < iWidth)
             {
                 ptrNew = ptrSrc + iStride * j + i;
@@ -1053,14 +1052,14 @@ public class CameraTools
 
         byte* ptrData = (byte*)bmpData.Scan0.ToPointer();
 
-        int i2 = System.Math.Min(aMask.Length, iPosY + iHeight);
+        int i2 = Math.Min(aMask.Length, iPosY + iHeight);
         for (int j = iPosY; j < i2; j++)
         {
             int iMaskX1 = aMask[j].X1;
             int iMaskX2 = aMask[j].X2;
 
-            int iX1 = System.Math.Max(iPosX, iMaskX1) - iPosX;
-            int iX2 = System.Math.Min(iPosX + iWidth, iMaskX2) - iPosX;
+            int iX1 = Math.Max(iPosX, iMaskX1) - iPosX;
+            int iX2 = Math.Min(iPosX + iWidth, iMaskX2) - iPosX;
             if (iX1 > iWidth)
                 iX1 = iWidth;
             if (iX2 > iWidth - 1)
@@ -1074,8 +1073,8 @@ public class CameraTools
             if (iMaskX2 >= iMaskX1)
             {
                 for (i = iX1; i <= iX2; i++)
-                    *ptrTemp++ = (byte)255;
-                for (i = System.Math.Max(iX1, iX2 + 1); i < iWidth; i++)
+                    *ptrTemp++ = 255;
+                for (i = Math.Max(iX1, iX2 + 1); i < iWidth; i++)
                     *ptrTemp++ = 0;
             }
         }
@@ -1209,7 +1208,7 @@ public class CameraTools
     }
 
     public static unsafe bool MakeMaskImageEx(CProImage imgTest, MaskItem[] aMask
-                                              , byte iDefault = (byte)0)
+                                              , byte iDefault = 0)
     {
         if (imgTest == null)
             return false;
@@ -1234,7 +1233,7 @@ public class CameraTools
             int iX1 = aMask[j].X1;
             int iX2 = aMask[j].X2;
             int i = 0;
-            byte* ptrNew = (byte*)0;
+            byte* ptrNew;
             if (iX1 <= iX2 && iX1 < iWidth)
             {
                 ptrNew = ptrSrc + iStride * j + i;
@@ -1285,16 +1284,16 @@ public class CameraTools
             int iX1 = aMask[j * iScale].X1 / iScale;
             int iX2 = aMask[j * iScale].X2 / iScale;
             int i = 0;
-            byte* ptrNew = (byte*)((ulong)ptrSrc + (ulong)iStride * (ulong)j + (ulong)i);
+            byte* ptrNew = ptrSrc + iStride * j + i;
             for (; i < iX1; i++)
-                *ptrNew++ = (byte)0;
+                *ptrNew++ = 0;
 
             if (iX2 < iX1)
                 continue;
             i = iX2 + 1;
-            ptrNew = (byte*)((ulong)ptrSrc + (ulong)iStride * (ulong)j + (ulong)i);
+            ptrNew = ptrSrc + iStride * j + i;
             for (; i < iWidth; i++)
-                *ptrNew++ = (byte)0;
+                *ptrNew++ = 0;
         }
 
         return true;
@@ -1329,7 +1328,7 @@ public class CameraTools
         fMean = 0;
         for (j = iTop; j < iBottom; j++)
         {
-            byte* ptrTemp = (byte*)((ulong)pData + (ulong)iStride * (ulong)j + (ulong)iLeft);
+            byte* ptrTemp = pData + iStride * j + iLeft;
             for (i = iLeft; i < iRight; i++)
             {
                 fMean += *ptrTemp;
@@ -1346,7 +1345,7 @@ public class CameraTools
         iNum = 0;
         for (j = iTop; j < iBottom; j++)
         {
-            byte* ptrTemp = (byte*)((ulong)pData + (ulong)iStride * (ulong)j + (ulong)iLeft);
+            byte* ptrTemp = pData + iStride * j + iLeft;
             for (i = iLeft; i < iRight; i++)
             {
                 fStd += ((*ptrTemp) - fMean) * ((*ptrTemp) - fMean);
@@ -1424,7 +1423,7 @@ public class CameraTools
                 }
                 else
                 {
-                    *dstp = (float)0.0f;
+                    *dstp = 0;
                 }
 
                 srcp++;
@@ -1590,9 +1589,9 @@ public class CameraTools
         procAlg.NumInitBlobs = 1024; // 1000个blob 设置成1024
         procAlg.NumGrowBlobs = 1024;
         if (iAreaMin > 0)
-            procAlg.MinArea = (float)iAreaMin;
+            procAlg.MinArea = iAreaMin;
         if (iAreaMax > 0)
-            procAlg.MaxArea = (float)iAreaMax;
+            procAlg.MaxArea = iAreaMax;
 
         procAlg.FeaturesToCompute = CProBlob.FeatureGroupEnum.FeatureGroupSize; //blob信息类型 fist moment 矩
         procAlg.IntermediateResultsMode =
@@ -1635,13 +1634,13 @@ public class CameraTools
         CProBasic lat = new CProBasic();
         CProImage imgTemp1 = new CProImage();
 
-        float fMean = (float)0;
-        float fStd = (float)0;
-        float fMin = (float)0;
-        float fMax = (float)0;
+        float fMean = 0;
+        float fStd = 0;
+        float fMin = 0;
+        float fMax = 0;
         lat.Stats(imgTest, ref fMean, ref fStd, ref fMin, ref fMax);
         lat.Thresh(imgTest, imgTemp1, fMean + iThreshold,
-                   (float)0,
+                   0,
                    false,
                    CProBasic.ThreshLevelType
                        .ThreshLevelLessThanOrEqual,
@@ -2029,9 +2028,9 @@ public class CameraTools
         procAlg.NumInitBlobs = 1024; // 1000个blob 设置成1024
         procAlg.NumGrowBlobs = 1024;
         if (iAreaMin > 0)
-            procAlg.MinArea = (float)iAreaMin;
+            procAlg.MinArea = iAreaMin;
         if (iAreaMax > 0)
-            procAlg.MaxArea = (float)iAreaMax;
+            procAlg.MaxArea = iAreaMax;
 
         //平均值、标准差、最小值和最大值
         procAlg.FeaturesToCompute = CProBlob.FeatureGroupEnum.FeatureGroupGrayScale;
@@ -2064,9 +2063,9 @@ public class CameraTools
         procAlg.NumInitBlobs = 1024; // 1000个blob 设置成1024
         procAlg.NumGrowBlobs = 1024;
         if (iMinArea > 0)
-            procAlg.MinArea = (float)iMinArea;
+            procAlg.MinArea = iMinArea;
         if (iMaxArea > 0)
-            procAlg.MaxArea = (float)iMaxArea;
+            procAlg.MaxArea = iMaxArea;
 
         //平均值、标准差、最小值和最大值
         procAlg.FeaturesToCompute = CProBlob.FeatureGroupEnum.FeatureGroupGrayScale;
@@ -2083,9 +2082,9 @@ public class CameraTools
         procAlgDelta.NumInitBlobs = 1024;
         procAlgDelta.NumGrowBlobs = 1024;
         if (iMinArea > 0)
-            procAlgDelta.MinArea = (float)iMinArea;
+            procAlgDelta.MinArea = iMinArea;
         if (iMaxArea > 0)
-            procAlgDelta.MaxArea = (float)iMaxArea;
+            procAlgDelta.MaxArea = iMaxArea;
 
         //平均值、标准差、最小值和最大值
         procAlgDelta.FeaturesToCompute = CProBlob.FeatureGroupEnum.FeatureGroupGrayScale;
@@ -2446,9 +2445,9 @@ public class CameraTools
         procAlg.NumInitBlobs = 1024; // 1000个blob 设置成1024
         procAlg.NumGrowBlobs = 1024;
         if (iLightMinArea > 0)
-            procAlg.MinArea = (float)iLightMinArea;
+            procAlg.MinArea = iLightMinArea;
         if (iLightMaxArea > 0)
-            procAlg.MaxArea = (float)iLightMaxArea;
+            procAlg.MaxArea = iLightMaxArea;
 
         //平均值、标准差、最小值和最大值
         procAlg.FeaturesToCompute = CProBlob.FeatureGroupEnum.FeatureGroupGrayScale;
@@ -2530,9 +2529,9 @@ public class CameraTools
         procAlg.NumInitBlobs = 1024; // 1000个blob 设置成1024
         procAlg.NumGrowBlobs = 1024;
         if (iLightMinArea > 0)
-            procAlg.MinArea = (float)iLightMinArea;
+            procAlg.MinArea = iLightMinArea;
         if (iLightMaxArea > 0)
-            procAlg.MaxArea = (float)iLightMaxArea;
+            procAlg.MaxArea = iLightMaxArea;
 
         //平均值、标准差、最小值和最大值
         procAlg.FeaturesToCompute = CProBlob.FeatureGroupEnum.FeatureGroupGrayScale;

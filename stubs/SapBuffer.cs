@@ -24,11 +24,6 @@ namespace DALSA.SaperaLT.SapClassBasic
             get { return Width; }
         }
 
-        public int BytesPerPixel
-        {
-            get { return 1; }
-        }
-
         public int Index
         {
             get { return 0; }

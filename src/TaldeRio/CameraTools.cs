@@ -41,8 +41,7 @@ public class CameraTools
         int iWidth = buf.Width;
         int iHeight = buf.Height;
         int iStride = buf.Pitch;
-        int iChannel = buf.BytesPerPixel;
-        IntPtr ptrBuffer = IntPtr.Zero;
+        IntPtr ptrBuffer;
         buf.GetAddress(buf.Index, out ptrBuffer);
         Bitmap bmpGray = new Bitmap(iWidth, iHeight, PixelFormat.Format8bppIndexed);
         ColorPalette cPalette = bmpGray.Palette;
@@ -127,7 +126,6 @@ public class CameraTools
         if (imgSrc.Format != CProData.FormatEnum.FormatGray)
             return false;
         int iWidth = imgSrc.Width, iHeight, iStride;
-        iWidth = imgSrc.Width;
         iHeight = imgSrc.Height;
         iStride = iWidth;
 
@@ -290,15 +288,13 @@ public class CameraTools
                         byte* newp = ptrNew + iStride * iRow;
                         for (int i = 0; i < iWidth; i++)
                         {
-                            {
-                                int iTemp = (int)((*srcp) * aKParam[iRow]);
-                                if (iTemp > 255)
-                                    iTemp = 255;
-                                else if (iTemp < 0)
-                                    iTemp = 0;
+                            int iTemp = (int)((*srcp) * aKParam[iRow]);
+                            if (iTemp > 255)
+                                iTemp = 255;
+                            else if (iTemp < 0)
+                                iTemp = 0;
 
-                                *newp = (byte)iTemp;
-                            }
+                            *newp = (byte)iTemp;
                             srcp++;
                             newp++;
                         }
@@ -312,15 +308,13 @@ public class CameraTools
                         byte* newp = ptrNew + iStride * j;
                         for (int i = 0; i < iWidth; i++)
                         {
-                            {
-                                int iTemp = (int)((*srcp) * aKParam[j]);
-                                if (iTemp > 255)
-                                    iTemp = 255;
-                                else if (iTemp < 0)
-                                    iTemp = 0;
+                            int iTemp = (int)((*srcp) * aKParam[j]);
+                            if (iTemp > 255)
+                                iTemp = 255;
+                            else if (iTemp < 0)
+                                iTemp = 0;
 
-                                *newp = (byte)iTemp;
-                            }
+                            *newp = (byte)iTemp;
                             srcp++;
                             newp++;
                         }
@@ -408,15 +402,13 @@ public class CameraTools
                         byte* srcp = ptrSrc + iStride * iRow;
                         for (int i = 0; i < iWidth; i++)
                         {
-                            {
-                                int iTemp = (int)((*srcp - aDarkParam[iRow]) * aKParam[iRow]);
-                                if (iTemp > 255)
-                                    iTemp = 255;
-                                else if (iTemp < 0)
-                                    iTemp = 0;
+                            int iTemp = (int)((*srcp - aDarkParam[iRow]) * aKParam[iRow]);
+                            if (iTemp > 255)
+                                iTemp = 255;
+                            else if (iTemp < 0)
+                                iTemp = 0;
 
-                                *srcp = (byte)iTemp;
-                            }
+                            *srcp = (byte)iTemp;
                             srcp++;
                         }
                     });
@@ -428,15 +420,13 @@ public class CameraTools
                         byte* srcp = ptrSrc + iStride * j;
                         for (int i = 0; i < iWidth; i++)
                         {
-                            {
-                                int iTemp = (int)((*srcp - aDarkParam[j]) * aKParam[j]);
-                                if (iTemp > 255)
-                                    iTemp = 255;
-                                else if (iTemp < 0)
-                                    iTemp = 0;
+                            int iTemp = (int)((*srcp - aDarkParam[j]) * aKParam[j]);
+                            if (iTemp > 255)
+                                iTemp = 255;
+                            else if (iTemp < 0)
+                                iTemp = 0;
 
-                                *srcp = (byte)iTemp;
-                            }
+                            *srcp = (byte)iTemp;
                             srcp++;
                         }
                     }
@@ -519,7 +509,6 @@ public class CameraTools
                                              int iMix = 0)
     {
         int iWidthMap = imgMap.Width;
-        int iHeightMap = imgMap.Height;
         int iWidthClip = imgClip.Width;
         int iHeightClip = imgClip.Height;
         IntPtr ptrMap = imgMap.GetData();
@@ -530,40 +519,38 @@ public class CameraTools
             iMix = iOffset;
         }
 
+        byte* mapp = (byte*)ptrMap.ToPointer();
+        byte* clipp = (byte*)ptrClip.ToPointer();
+        if (iMix == 0)
         {
-            byte* mapp = (byte*)ptrMap.ToPointer();
-            byte* clipp = (byte*)ptrClip.ToPointer();
-            if (iMix == 0)
+            for (int i = iOffset; i < iHeightClip; i++)
             {
-                for (int i = iOffset; i < iHeightClip; i++)
+                byte* dstp = mapp + iWidthMap * (i - iOffset + iRow) + iCol;
+                byte* srcp = clipp + iWidthClip * i;
+                memcpy((IntPtr)dstp, (IntPtr)srcp, iWidthClip);
+            }
+        }
+        else
+        {
+            double fAlpha = 0;
+            for (int i = iOffset - iMix; i < iOffset + iMix; i++)
+            {
+                fAlpha = ((double)(iOffset + iMix - i)) / (iMix * 2);
+                byte* dstp = mapp + iWidthMap * (i - iOffset + iRow) + iCol;
+                byte* srcp = clipp + iWidthClip * i;
+                for (int j = 0; j < iWidthClip; j++)
                 {
-                    byte* dstp = mapp + iWidthMap * (i - iOffset + iRow) + iCol;
-                    byte* srcp = clipp + iWidthClip * i;
-                    memcpy((IntPtr)dstp, (IntPtr)srcp, iWidthClip);
+                    *dstp = (byte)((*dstp) * fAlpha + (*srcp) * (1.0f - fAlpha));
+                    dstp++;
+                    srcp++;
                 }
             }
-            else
-            {
-                double fAlpha = 0;
-                for (int i = iOffset - iMix; i < iOffset + iMix; i++)
-                {
-                    fAlpha = ((double)(iOffset + iMix - i)) / (iMix * 2);
-                    byte* dstp = mapp + iWidthMap * (i - iOffset + iRow) + iCol;
-                    byte* srcp = clipp + iWidthClip * i;
-                    for (int j = 0; j < iWidthClip; j++)
-                    {
-                        *dstp = (byte)((*dstp) * fAlpha + (*srcp) * (1.0f - fAlpha));
-                        dstp++;
-                        srcp++;
-                    }
-                }
 
-                for (int i = iOffset + iMix; i < iHeightClip; i++)
-                {
-                    byte* dstp = mapp + iWidthMap * (i - iOffset + iRow) + iCol;
-                    byte* srcp = clipp + iWidthClip * i;
-                    memcpy((IntPtr)dstp, (IntPtr)srcp, iWidthClip);
-                }
+            for (int i = iOffset + iMix; i < iHeightClip; i++)
+            {
+                byte* dstp = mapp + iWidthMap * (i - iOffset + iRow) + iCol;
+                byte* srcp = clipp + iWidthClip * i;
+                memcpy((IntPtr)dstp, (IntPtr)srcp, iWidthClip);
             }
         }
 
@@ -715,13 +702,12 @@ public class CameraTools
         int iStride = bmpData.Stride;
 		byte* ptrData = (byte*)bmpData.Scan0.ToPointer();
 
-		int index, itemp;
+		int index;
 		for (int j = 0; j < iHeight; j++)
         {
 	        index = iStride * j;
-			itemp = iStride * j;
-			for (int i = 0; i < iWidth; i++)
-				aImage[index++] += *(ptrData + itemp++);
+			for (int i = 0; i < iWidth; i++, index++)
+				aImage[index] += *(ptrData + index);
         }
 
 		bmp.UnlockBits(bmpData);
@@ -738,14 +724,13 @@ public class CameraTools
         BitmapData data = bmp.LockBits(new Rectangle(0, 0, iWidth, iHeight), ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
         int iStride = data.Stride;
 		byte* ptrData = (byte*)data.Scan0.ToPointer();
-		int index, itemp;
+		int index;
 
 		for (int j = 0; j < iHeight; j++)
         {
 	        index = iStride * j;
-			itemp = iStride * j;
-			for (int i = 0; i < iWidth; i++)
-				*(ptrData + itemp++) = (byte)(aImage[index++] / iCount);
+			for (int i = 0; i < iWidth; i++, index++)
+				*(ptrData + index) = (byte)(aImage[index] / iCount);
         }
         bmp.UnlockBits(data);
         return bmp;
@@ -759,14 +744,13 @@ public class CameraTools
                                         ImageLockMode.ReadOnly, PixelFormat.Format8bppIndexed);
         int iStride = data.Stride;
 		byte* ptrData = (byte*)data.Scan0.ToPointer();
-		int index, itemp;
+		int index;
 
 		for (int j = 0; j < iHeight; j++)
         {
 	        index = iStride * j;
-			itemp = iStride * j;
 			for (int i = 0; i < iWidth; i++)
-				aResult[j] += *(ptrData + itemp++);
+				aResult[j] += *(ptrData + index++);
 			aResult[j] = aResult[j] / iWidth;
         }
 
@@ -885,7 +869,6 @@ public class CameraTools
         MemoryStream ms = new MemoryStream();
         bmpSrc.Save(ms, ImageFormat.Bmp);
         int iFileSize = (int)ms.Length;
-        int iTotal = iFileSize;
         byte[] aData = new byte[iFileSize];
         int iChunk = 1024 * 100;
         int iIndex = 0;
@@ -1223,7 +1206,6 @@ public class CameraTools
         if (aMask == null)
             return false;
 
-        int iMaskHeight = aMask.Length;
         byte* ptrSrc = (byte*)imgTest.GetData().ToPointer();
 
         int iHeightS = Math.Min(iHeight, aMask.Length);
@@ -1785,7 +1767,6 @@ public class CameraTools
         {
             double fShotDist = lsShotLine[i].Item1;
             double fShotTheta = lsShotLine[i].Item2 * Math.PI / 180;
-            int iPtsNum = lsShotLine[i].Item3;
             int j = 0;
             while (j < lsPoint.Count)
             {
@@ -1863,7 +1844,6 @@ public class CameraTools
             {
                 double fShotDist = lsShotLine[i].Item1;
                 double fShotTheta = lsShotLine[i].Item2 * Math.PI / 180;
-                int iPtsNum = lsShotLine[i].Item3;
                 int j = 0;
 
                 while (j < lsBlobIndex.Count)
@@ -1949,7 +1929,6 @@ public class CameraTools
             {
                 double fShotDist = lsShotLine[i].Item1;
                 double fShotTheta = lsShotLine[i].Item2 * Math.PI / 180;
-                int iPtsNum = lsShotLine[i].Item3;
                 int j = 0;
 
                 while (j < lsBlobIndex.Count)
@@ -2302,7 +2281,6 @@ public class CameraTools
     public static List<ShotLine> GetShotLineEx(CProImage imgTest)
     {
         List<ShotLine> lsShotLine = new List<ShotLine>();
-        CProBasic proch = new CProBasic();
         CProHoughSegment phls = new CProHoughSegment();
 
         float fAngleResolution = 0.5f;
@@ -2376,7 +2354,6 @@ public class CameraTools
         }
 
 
-        proch.Dispose();
         phls.Dispose();
 
         return lsShotLine;

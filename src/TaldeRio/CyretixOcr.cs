@@ -153,7 +153,6 @@ namespace TaldeRio
 			MemoryStream ms = new MemoryStream();
 			bmpSrc.Save(ms, ImageFormat.Bmp);
 			int iLength = (int)ms.Length;
-			int iMaxLen = iLength;
 			byte[] buffer = new byte[iLength];
 			int iSize = 1024 * 100;//100k
 			int iOffset = 0;
@@ -403,7 +402,6 @@ namespace TaldeRio
             {
                 if (vecData.get_Data(iRight) > iThr) break;
             }
-            return;
         }
 
         public Dictionary<string, object> GetFontInfo()

@@ -662,11 +662,11 @@ public class CameraTools
         double fDisLine = Math.Sqrt((fx1 - fx2) * (fx1 - fx2) + (fy1 - fy2) * (fy1 - fy2));
         double fDis0 = Math.Sqrt((fx - fx2) * (fx - fx2) + (fy - fy2) * (fy - fy2));
         double fDis1 = Math.Sqrt((fx1 - fx) * (fx1 - fx) + (fy1 - fy) * (fy1 - fy));
-        double ffHalfLen = (fDisLine + fDis0 + fDis1) / 2;
-        double ffS = Math.Sqrt(ffHalfLen * (ffHalfLen - fDisLine) *
-                               (ffHalfLen - fDis0) * (ffHalfLen - fDis1));
-        double ffDis = 2 * ffS / fDisLine;
-        return ffDis;
+        double fHalfLen = (fDisLine + fDis0 + fDis1) / 2;
+        double fArea = Math.Sqrt(fHalfLen * (fHalfLen - fDisLine) *
+                                 (fHalfLen - fDis0) * (fHalfLen - fDis1));
+        double fDis = 2 * fArea / fDisLine;
+        return fDis;
     }
 
     public static unsafe bool SumImageToLine(
@@ -907,10 +907,10 @@ public class CameraTools
         BitmapData dtmap = bmp.LockBits(new Rectangle(0, 0, iWidth, iHeight),
                                         ImageLockMode.WriteOnly,
                                         PixelFormat.Format8bppIndexed);
-        nint ptrA = dtmap.Scan0;
-        nint ptrB = img.GetData();
+        nint ptrDst = dtmap.Scan0;
+        nint ptrSrc = img.GetData();
         for (int j = 0; j < iHeight; j++)
-            memcpy(ptrA + j * dtmap.Stride, ptrB + j * iWidth, iWidth);
+            memcpy(ptrDst + j * dtmap.Stride, ptrSrc + j * iWidth, iWidth);
         bmp.UnlockBits(dtmap);
 
         return bmp;
@@ -1159,11 +1159,11 @@ public class CameraTools
         MaskItem[] aResult = new MaskItem[iHeightNew];
         for (int i = 0; i < iHeightNew; i++)
         {
-            int iHeightOld = (int)(i / fZoomRatio);
-            if (iHeightOld < iHeight)
+            int iRowOld = (int)(i / fZoomRatio);
+            if (iRowOld < iHeight)
             {
-                int iX1Old = aMaskParam[iHeightOld].X1;
-                int iX2Old = aMaskParam[iHeightOld].X2;
+                int iX1Old = aMaskParam[iRowOld].X1;
+                int iX2Old = aMaskParam[iRowOld].X2;
                 aResult[i].X1 = (int)(iX1Old * fZoomRatio);
                 if (iX1Old > iX2Old)
                     aResult[i].X2 = aResult[i].X1 - 1;
@@ -1613,21 +1613,21 @@ public class CameraTools
                                               bool bOpenOperation = false,
                                               int iAreaMin = 0, int iAreaMax = 0)
     {
-        CProBasic lat = new CProBasic();
+        CProBasic proch = new CProBasic();
         CProImage imgTemp1 = new CProImage();
 
         float fMean = 0;
         float fStd = 0;
         float fMin = 0;
         float fMax = 0;
-        lat.Stats(imgTest, ref fMean, ref fStd, ref fMin, ref fMax);
-        lat.Thresh(imgTest, imgTemp1, fMean + iThreshold,
+        proch.Stats(imgTest, ref fMean, ref fStd, ref fMin, ref fMax);
+        proch.Thresh(imgTest, imgTemp1, fMean + iThreshold,
                    0,
                    false,
                    CProBasic.ThreshLevelType
                        .ThreshLevelLessThanOrEqual,
                    CProBasic.ThreshResultType.ThreshFalseIsBackground);
-        lat.Dispose();
+        proch.Dispose();
         return DetectDefect(imgTemp1, aMask, bOpenOperation, iAreaMin, iAreaMax);
     }
 
@@ -1639,12 +1639,12 @@ public class CameraTools
                                                bool bOpenOperation = false,
                                                int iAreaMin = 0, int iAreaMax = 0)
     {
-        CProBasic lat = new CProBasic();
+        CProBasic proch = new CProBasic();
         CProImage imgTemp1 = new CProImage();
-        lat.Thresh(imgSNR, imgTemp1, iSNR, 0, bInvert,
+        proch.Thresh(imgSNR, imgTemp1, iSNR, 0, bInvert,
                    CProBasic.ThreshLevelType.ThreshLevelLessThanOrEqual,
                    CProBasic.ThreshResultType.ThreshFalseIsBackground);
-        lat.Dispose();
+        proch.Dispose();
         return DetectDefect(imgTemp1, aMask, bOpenOperation, iAreaMin, iAreaMax);
     }
 
@@ -2388,23 +2388,23 @@ public class CameraTools
 
         proch.AluOp(imgTemp1, imgMask, imgResult_1, CProBasic.AluOpType.BlackLowMode);
 
-        int iLightDilateSize = 61, iLightMinArea = 0, iLightMaxArea = 0;
+        int iDilateSize = 61, iMinArea = 0, iMaxArea = 0;
         if (iType == 1)
         {
-            iLightDilateSize = MarcoLightDilateFactor;
-            iLightMinArea = MarcoLightMinArea;
-            iLightMaxArea = MarcoLightMaxArea;
+            iDilateSize = MarcoLightDilateFactor;
+            iMinArea = MarcoLightMinArea;
+            iMaxArea = MarcoLightMaxArea;
         }
         else if (iType == 2)
         {
-            iLightDilateSize = MarcoDarkDilateFactor;
-            iLightMinArea = MarcoDarkMinArea;
-            iLightMaxArea = MarcoDarkMaxArea;
+            iDilateSize = MarcoDarkDilateFactor;
+            iMinArea = MarcoDarkMinArea;
+            iMaxArea = MarcoDarkMaxArea;
         }
 
         int iStrongErodeOrDilateSize = (iType == 2 ? MarcoDarkDilateFactor : MarcoLightDilateFactor) + 10;
         proch.Dilate(imgResult_1, imgTemp1, CProBasic.OutputType.OutputToNew,
-                     iLightDilateSize, iStrongErodeOrDilateSize);
+                     iDilateSize, iStrongErodeOrDilateSize);
         proch.Erode(imgTemp1, imgTemp2, CProBasic.OutputType.OutputToNew,
                     iStrongErodeOrDilateSize, iStrongErodeOrDilateSize);
         proch.Dilate(imgTemp2, imgResult_2, CProBasic.OutputType.OutputToNew, 21, 21);
@@ -2421,10 +2421,10 @@ public class CameraTools
         procAlg.BackgroundValue = 0;
         procAlg.NumInitBlobs = 1024; // 1000个blob 设置成1024
         procAlg.NumGrowBlobs = 1024;
-        if (iLightMinArea > 0)
-            procAlg.MinArea = iLightMinArea;
-        if (iLightMaxArea > 0)
-            procAlg.MaxArea = iLightMaxArea;
+        if (iMinArea > 0)
+            procAlg.MinArea = iMinArea;
+        if (iMaxArea > 0)
+            procAlg.MaxArea = iMaxArea;
 
         //平均值、标准差、最小值和最大值
         procAlg.FeaturesToCompute = CProBlob.FeatureGroupEnum.FeatureGroupGrayScale;
@@ -2472,23 +2472,23 @@ public class CameraTools
 
         MakeMaskImageEx(imgResult_1, aMask, 0);
 
-        int iLightDilateSize = 61, iLightMinArea = 0, iLightMaxArea = 0;
+        int iDilateSize = 61, iMinArea = 0, iMaxArea = 0;
         if (iType == 1)
         {
-            iLightDilateSize = MarcoLightDilateFactor;
-            iLightMinArea = MarcoLightMinArea;
-            iLightMaxArea = MarcoLightMaxArea;
+            iDilateSize = MarcoLightDilateFactor;
+            iMinArea = MarcoLightMinArea;
+            iMaxArea = MarcoLightMaxArea;
         }
         else if (iType == 2)
         {
-            iLightDilateSize = MarcoDarkDilateFactor;
-            iLightMinArea = MarcoDarkMinArea;
-            iLightMaxArea = MarcoDarkMaxArea;
+            iDilateSize = MarcoDarkDilateFactor;
+            iMinArea = MarcoDarkMinArea;
+            iMaxArea = MarcoDarkMaxArea;
         }
 
         int iStrongErodeOrDilateSize = (iType == 2 ? MarcoDarkDilateFactor : MarcoLightDilateFactor) + 10;
         proch.Dilate(imgResult_1, imgTemp1, CProBasic.OutputType.OutputToNew,
-                     iLightDilateSize, iStrongErodeOrDilateSize);
+                     iDilateSize, iStrongErodeOrDilateSize);
         proch.Erode(imgTemp1, imgTemp2, CProBasic.OutputType.OutputToNew,
                     iStrongErodeOrDilateSize, iStrongErodeOrDilateSize);
         proch.Dilate(imgTemp2, imgResult_2, CProBasic.OutputType.OutputToNew, 21, 21);
@@ -2505,10 +2505,10 @@ public class CameraTools
         procAlg.BackgroundValue = 0;
         procAlg.NumInitBlobs = 1024; // 1000个blob 设置成1024
         procAlg.NumGrowBlobs = 1024;
-        if (iLightMinArea > 0)
-            procAlg.MinArea = iLightMinArea;
-        if (iLightMaxArea > 0)
-            procAlg.MaxArea = iLightMaxArea;
+        if (iMinArea > 0)
+            procAlg.MinArea = iMinArea;
+        if (iMaxArea > 0)
+            procAlg.MaxArea = iMaxArea;
 
         //平均值、标准差、最小值和最大值
         procAlg.FeaturesToCompute = CProBlob.FeatureGroupEnum.FeatureGroupGrayScale;

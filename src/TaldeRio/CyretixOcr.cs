@@ -191,9 +191,9 @@ namespace TaldeRio
                                               PixelFormat.Format8bppIndexed);
             for (int j = 0; j < iHeight; ++j)
             {
-                IntPtr src = new IntPtr(bmpdata.Scan0.ToInt64() + j * bmpdata.Stride);
-                IntPtr dst = new IntPtr(imgdata.ToInt64() + j * iWidth);
-                memcpy(src, dst, iWidth);
+                IntPtr dst = new IntPtr(bmpdata.Scan0.ToInt64() + j * bmpdata.Stride);
+                IntPtr src = new IntPtr(imgdata.ToInt64() + j * iWidth);
+                memcpy(dst, src, iWidth);
             }
             bmp.UnlockBits(bmpdata);
 

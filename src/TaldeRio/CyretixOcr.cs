@@ -191,8 +191,8 @@ namespace TaldeRio
                                               PixelFormat.Format8bppIndexed);
             for (int j = 0; j < iHeight; ++j)
             {
-                IntPtr dst = new IntPtr(bmpdata.Scan0.ToInt64() + j * bmpdata.Stride);
-                IntPtr src = new IntPtr(imgdata.ToInt64() + j * iWidth);
+                IntPtr dst = bmpdata.Scan0 + j * bmpdata.Stride;
+                IntPtr src = imgdata + j * iWidth;
                 memcpy(dst, src, iWidth);
             }
             bmp.UnlockBits(bmpdata);
@@ -224,8 +224,8 @@ namespace TaldeRio
             img.ReleaseData();
             for (int j = 0; j < iHeight; ++j)
             {
-                IntPtr src = new IntPtr(bmpdata.Scan0.ToInt64() + j * bmpdata.Stride);
-                IntPtr dst = new IntPtr(imgdata.ToInt64() + j * iWidth);
+                IntPtr src = bmpdata.Scan0 + j * bmpdata.Stride;
+                IntPtr dst = imgdata + j * iWidth;
                 memcpy(dst, src, iWidth);
             }
             bmp.UnlockBits(bmpdata);
